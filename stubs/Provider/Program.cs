@@ -14,7 +14,7 @@ namespace Provider
     {
         static void Main(string[] args)
         {
-            string prefix = args.Length > 0 ? args[0] : "http://localhost:8451/";
+            string prefix = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["BaseAddress"];
             string cardsFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cards.txt");
             new CardProvider(prefix, cardsFile).Start();
             Console.WriteLine("Card provider stand-in listening on " + prefix);
