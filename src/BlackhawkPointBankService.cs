@@ -758,7 +758,7 @@ namespace Blackhawk
                 }
                 else if (participantIdentity.accountParms == null || participantIdentity.accountParms.Count() == 0 ||
                     !participantIdentity.accountParms.Any(ap => ap.parmName != null && ap.parmName.Equals("externalClientNumber", StringComparison.CurrentCultureIgnoreCase)) ||
-                    String.IsNullOrEmpty(participantIdentity.accountParms.FirstOrDefault(ap => ap.parmName.Equals("externalClientNumber",
+                    String.IsNullOrEmpty(participantIdentity.accountParms.FirstOrDefault(ap => ap.parmName != null && ap.parmName.Equals("externalClientNumber",
                     StringComparison.CurrentCultureIgnoreCase)).parmValue))
                 {
                     serviceStatus = PopulateStatus(ErrorFields.MISSING_REQUIRED_FIELD,
@@ -787,7 +787,7 @@ namespace Blackhawk
                 cardDetailsRequest = new CardDetailsRequest();
                 // This relies on the validation above having proved that an externalClientNumber
                 // parameter exists. It becomes productId, and accountIdentifier becomes pid.
-                cardDetailsRequest.productId = participantIdentity.accountParms.FirstOrDefault(ap => ap.parmName.Equals("externalClientNumber",  StringComparison.CurrentCultureIgnoreCase)).parmValue;
+                cardDetailsRequest.productId = participantIdentity.accountParms.FirstOrDefault(ap => ap.parmName != null && ap.parmName.Equals("externalClientNumber",  StringComparison.CurrentCultureIgnoreCase)).parmValue;
                 cardDetailsRequest.pid = participantIdentity.accountIdentifier;
             }
             catch
@@ -861,6 +861,8 @@ namespace Blackhawk
             serviceCallStatus = new ServiceStatus();
             string baseAddress = string.Empty;
             CardDetailsResponse cardDetailsResponse = null;
+            HttpClient httpClientObj = null;
+            HttpResponseMessage cardDetailsHttpResponse = null;
             try
             {
                 baseAddress = ConfigurationManager.AppSettings["BaseAddress"];
@@ -896,7 +898,7 @@ namespace Blackhawk
                     cert = certs[0];
                 }
 
-                HttpClient httpClientObj = new HttpClient(new WebRequestHandler { ClientCertificates = { cert } });
+                httpClientObj = new HttpClient(new WebRequestHandler { ClientCertificates = { cert } });
                 int tOut;
                 // TimeOut is in milliseconds. For example, "30000" gives 30 seconds, while a
                 // missing or non-numeric value falls back to 60000 ms (60 seconds).
@@ -917,7 +919,7 @@ namespace Blackhawk
                 
                 // The configured CardDetailsByKeysUri is resolved against BaseAddress, and the
                 // query string is appended to it.
-                HttpResponseMessage cardDetailsHttpResponse = httpClientObj.GetAsync(
+                cardDetailsHttpResponse = httpClientObj.GetAsync(
                     ConfigurationManager.AppSettings["CardDetailsByKeysUri"] + queryString).Result;
                 // The body is read before the status code is checked, so both the success and the
                 // error branch can parse the same content. The text form of the dynamic value is
@@ -977,6 +979,14 @@ namespace Blackhawk
                 UpdateProviderEvent(Obvifen.MMS.Entities.Performance.Mode.Failure);
                 serviceCallStatus = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new Dictionary<string, string>(), true);
                 EventServiceHelper.MakeLogEntry("ProcessingError", providerEvent, ex, AppDomain.CurrentDomain.FriendlyName, Obvifen.MMS.Entities.Performance.Severity.Error);
+            }
+            finally
+            {
+                // Disposing the client disposes its handler too, which closes its connections.
+                if (cardDetailsHttpResponse != null)
+                    cardDetailsHttpResponse.Dispose();
+                if (httpClientObj != null)
+                    httpClientObj.Dispose();
             }
 
             return cardDetailsResponse;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using MarsFramework;
 using MarsFramework.Interfaces;
 using Obvifen.MMS.Entities.Core;
@@ -45,6 +47,10 @@ namespace Blackhawk.Tests
             Assert.Equal(OperationsTests.Code(ErrorFields.SUCCESS), result.status.StatusCode);
             Assert.Equal("125.75", result.participant.pointBalance.pointBalance);
             Assert.Equal("6006491000000001", result.participant.participantIdentity.accountIdentifier);
+            // The call leaves no connection to the provider open on this side.
+            int port = new Uri(ConfigurationManager.AppSettings["BaseAddress"]).Port;
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), connection =>
+                connection.RemoteEndPoint.Port == port && (connection.State == TcpState.Established || connection.State == TcpState.CloseWait));
         }
 
         [Fact]
