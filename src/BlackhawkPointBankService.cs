@@ -1093,7 +1093,7 @@ namespace Blackhawk
                                 // {accountIdentifier}" and then "Missing accountIdentifier". The
                                 // stripping runs inside the loop, so with a null or empty
                                 // dictionary any placeholder keeps its braces.
-                                detailMessage = detailMessage.Replace(string.Format("{0}", entry.Key), entry.Value);
+                                detailMessage = detailMessage.Replace(entry.Key, entry.Value);
                                 detailMessage = detailMessage.Replace("{", "");
                                 detailMessage = detailMessage.Replace("}", "");
                             }
