@@ -701,9 +701,7 @@ namespace Blackhawk
 
                     cardDetailsRequest = BuildPointBalanceRequest(participantIdentity, appData);
 
-                    // pointBalanceResponse is passed by ref, but it is only filled in, never
-                    // replaced.
-                    ProcessPointBalanceResponse(cardDetailsRequest, ref pointBalanceResponse);
+                    ProcessPointBalanceResponse(cardDetailsRequest, pointBalanceResponse);
                 }
                 else
                 {
@@ -802,7 +800,7 @@ namespace Blackhawk
         /// status takes precedence over anything in the response body.
         /// </summary>
         private void ProcessPointBalanceResponse(CardDetailsRequest cardDetailsRequest, 
-            ref PointBalanceSearchResult pointBalanceResponse)
+            PointBalanceSearchResult pointBalanceResponse)
         {
             try
             {
