@@ -820,7 +820,6 @@ namespace Blackhawk
                     {
                         if(cardDetailsResponse.card != null)
                         {
-                            pointBalanceResponse.participant.pointBalance = new ParticipantPointBalance();
                             // The balance is passed on as text exactly as the card's balance
                             // converts with ToString.
                             pointBalanceResponse.participant.pointBalance.pointBalance = cardDetailsResponse.card.balance.ToString();
