@@ -763,7 +763,7 @@ namespace Blackhawk
                         new Dictionary<string, string>() { { "RequiredFieldName", "externalClientNumber" } }, true);
                     return serviceStatus;
                 }
-                else if (serviceStatus == null)
+                else
                     serviceStatus = PopulateStatus(ErrorFields.SUCCESS, null, true);
             }
             catch
@@ -1170,7 +1170,7 @@ namespace Blackhawk
                     serviceStatus.DisplayMessage = "Point Balance Unavailable";
                     return serviceStatus;
                 }
-                else if( serviceStatus == null) {
+                else {
                     // Any other provider code becomes UNKNOWN_ERROR, with the raw provider code
                     // shown as the display message.
                     serviceStatus = PopulateStatus(ErrorFields.UNKNOWN_ERROR, null, false);
