@@ -1154,19 +1154,19 @@ namespace Blackhawk
         /// Maps a provider error code to a platform status. Invalid card identifiers are the only
         /// code with a specific mapping.
         /// </summary>
-        private ServiceStatus GetMarsStatusFromBlackhawkResponse(string errorMessage)
+        private ServiceStatus GetMarsStatusFromBlackhawkResponse(string errorCode)
         {
             ServiceStatus serviceStatus = null;
             try
             {
                 // A substring match, so any error code that contains this identifier is treated as
                 // a participant error.
-                if( errorMessage.Contains("card.invalid.identifier")) {
+                if( errorCode.Contains("card.invalid.identifier")) {
                     // The detail template is skipped, because populateDetailedMessage is false.
                     // The raw provider code is added as the detail instead, and the display text
                     // is fixed.
                     serviceStatus = PopulateStatus(ErrorFields.PARTICIPANT_ERROR, null, false);
-                    serviceStatus.DetailedMessage.Add(errorMessage);
+                    serviceStatus.DetailedMessage.Add(errorCode);
                     serviceStatus.DisplayMessage = "Point Balance Unavailable";
                     return serviceStatus;
                 }
@@ -1174,7 +1174,7 @@ namespace Blackhawk
                     // Any other provider code becomes UNKNOWN_ERROR, with the raw provider code
                     // shown as the display message.
                     serviceStatus = PopulateStatus(ErrorFields.UNKNOWN_ERROR, null, false);
-                    serviceStatus.DisplayMessage = errorMessage;
+                    serviceStatus.DisplayMessage = errorCode;
                 }
             }
             catch
