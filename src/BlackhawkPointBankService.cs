@@ -686,7 +686,7 @@ namespace Blackhawk
             {
                 // marsEvent is instance state. The helper methods and the wrapper's catch block
                 // log against it, so the instance carries the event of its most recent call.
-                marsEvent = iEvent; //Keep a local copy of the marsevent
+                marsEvent = iEvent;
 
                 // The result is built first so the caller always gets a participant echoing the
                 // identity, even when validation fails.
